@@ -33,9 +33,7 @@ namespace iTextSharp.text.pdf
         private void AddAnnotation(PdfStamperImp writer,PdfFormField field,int page)
         {
             object[] paras = { field, page };
-            // Picks the target by its index in the array GetMethods returns, so it only works
-            // while that array keeps the same order.
-            writer.GetType().GetMethods(BindingFlags.NonPublic|BindingFlags.Public|BindingFlags.Instance)[42].Invoke(writer,paras);
+            writer.GetType().GetMethods(BindingFlags.NonPublic|BindingFlags.Public|BindingFlags.Instance).FirstOrDefault(m => m.Name.Equals("AddAnnotation", StringComparison.InvariantCulture) && m.GetParameters().Length == 2).Invoke(writer,paras);
         }
         private void AddDocMDP(PdfDictionary crypto)
         {
@@ -83,7 +81,7 @@ namespace iTextSharp.text.pdf
         }
         private iTextSharp.text.pdf.intern.PdfVersionImp GetPdfVersion(PdfStamperImp writer)
         {
-            // Like AddAnnotation, this relies on the member's position in the GetMethods array.
+            // Relies on the member's position in the GetMethods array.
             return writer.GetType().GetMethods(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.IgnoreReturn)[119].Invoke(writer, null) as iTextSharp.text.pdf.intern.PdfVersionImp;
         }
         private void MergeVerification(PdfStamper stamper)

@@ -87,7 +87,7 @@ namespace lib.rssp.exsig
 
         public static string TimeMilsToString(long timeMils)
         {
-            return new DateTime(timeMils).ToString("YYYY-MM-DDThh:mm:ssTZD");
+            return new DateTime(timeMils).ToString("yyyy-MM-ddTHH:mm:sszzz");
         }
 
         /// <summary>

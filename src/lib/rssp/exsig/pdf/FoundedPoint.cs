@@ -1,6 +1,5 @@
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.parser;
 
 namespace lib.rssp.exsig.pdf
 {
