@@ -22,7 +22,8 @@ namespace iTextSharp.text.pdf
         {
             bytes = pdfIn;
             document = PdfDocument.Open(pdfIn);
-            startxref = document.Structure.XrefOffset;
+            string tail = System.Text.Encoding.ASCII.GetString(pdfIn, Math.Max(0, pdfIn.Length - 1024), Math.Min(1024, pdfIn.Length));
+            startxref = long.Parse(tail.Substring(tail.LastIndexOf("startxref", StringComparison.Ordinal) + 9).Trim().Split('\n', '\r')[0]);
             var trailer = document.Structure.Trailer;
             Trailer = new PdfDictionary();
             Trailer.Put(PdfName.ROOT, new PdfIndirectReference(trailer.Root.ObjectNumber, trailer.Root.Generation, this));
