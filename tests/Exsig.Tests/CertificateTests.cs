@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using lib.rssp.exsig;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.X509;
 using Xunit;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
+using X509Extension = System.Security.Cryptography.X509Certificates.X509Extension;
 
 namespace Exsig.Tests
 {
@@ -31,6 +36,12 @@ namespace Exsig.Tests
             X509Crl crl = Assert.Single(Utils.GetCrlFormCerts(path));
             Assert.True(crl.IsRevoked(revoked));
             Assert.False(crl.IsRevoked(signer));
+
+            // Two separate distribution points, each URL read by its own length.
+            DistributionPoint point = new DistributionPoint(new DistributionPointName(new GeneralNames(new GeneralName(GeneralName.UniformResourceIdentifier, cdp))), null, null);
+            CertificateRequest request = new CertificateRequest("CN=Two Points", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509Extension("2.5.29.31", new CrlDistPoint(new[] { point, point }).GetEncoded(), false));
+            Assert.Equal(2, Utils.GetCrlFormCerts(new List<X509Certificate> { Read(Convert.ToBase64String(request.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1)).RawData)) }).Count);
 
             Assert.Equal(2, Utils.CheckCertificateRevocation(signer).Count);
             Assert.ThrowsAny<Exception>(() => Utils.CheckCertificateRevocation(revoked));

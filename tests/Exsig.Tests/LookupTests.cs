@@ -37,6 +37,7 @@ namespace Exsig.Tests
             Assert.Equal("aGk=", Utils.Base64Encode("hi"));
             Assert.Equal(new byte[] { 0, 255 }, Utils.Base64Decode(Utils.Base64Encode(new byte[] { 0, 255 })));
             Assert.Equal("é", Utils.ByteArrayToString(Utils.StringToByteArray("é")));
+            Assert.Equal("1970-01-01T00:00:01+00:00", Utils.TimeMilsToString(1000));
         }
 
         [Fact]

@@ -81,6 +81,7 @@ namespace Exsig.Tests
             AcroSignatureField field = Assert.IsType<AcroSignatureField>(Assert.Single(Form(signed, out PdfDocument document).Fields));
             Assert.Equal("Approval", field.Information.PartialName);
             Assert.Single(document.GetPage(1).GetAnnotations());
+            Assert.Contains("/TransformMethod /FieldMDP", System.Text.Encoding.ASCII.GetString(signed));
             Assert.True(Signing.Verify(signed).signatureValid);
             // Once signed, the field is no longer empty, so a second signature into it is refused.
             profile = new PdfProfile(PdfForm.B, Algorithm.SHA256);

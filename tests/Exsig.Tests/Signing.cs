@@ -56,7 +56,8 @@ namespace Exsig.Tests
             }
         }
 
-        // A PDF of blank pages; with emptyField, an unsigned signature field "Approval" on page 1.
+        // A PDF of blank pages; with emptyField, an unsigned signature field "Approval" on page 1
+        // that locks all fields once signed.
         internal static byte[] Pdf(int pages, bool emptyField = false)
         {
             List<string> objects = new List<string>
@@ -70,7 +71,7 @@ namespace Exsig.Tests
             }
             if (emptyField)
             {
-                objects.Add("<< /Type /Annot /Subtype /Widget /FT /Sig /T (Approval) /Rect [300 100 500 160] /P 3 0 R >>");
+                objects.Add("<< /Type /Annot /Subtype /Widget /FT /Sig /T (Approval) /Rect [300 100 500 160] /P 3 0 R /Lock << /Type /SigFieldLock /Action /All >> >>");
             }
             StringBuilder pdf = new StringBuilder("%PDF-1.4\n");
             List<int> offsets = new List<int>();

@@ -67,7 +67,7 @@ namespace iTextSharp.text.pdf
         private void AddFieldMDP(PdfDictionary crypto, PdfDictionary fieldLock)
         {
             object[] paras = { crypto, fieldLock };
-            this.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(m => m.Name.Equals("AddFieldMDP", StringComparison.InvariantCulture)).Invoke(this, paras);
+            typeof(PdfSignatureAppearance).GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(m => m.Name.Equals("AddFieldMDP", StringComparison.InvariantCulture)).Invoke(this, paras);
         }
         private void Close(PdfStamperImp writer,IDictionary<string, string> moreInfo)
         {
@@ -81,8 +81,7 @@ namespace iTextSharp.text.pdf
         }
         private iTextSharp.text.pdf.intern.PdfVersionImp GetPdfVersion(PdfStamperImp writer)
         {
-            // Relies on the member's position in the GetMethods array.
-            return writer.GetType().GetMethods(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.IgnoreReturn)[119].Invoke(writer, null) as iTextSharp.text.pdf.intern.PdfVersionImp;
+            return writer.GetType().GetMethods(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.IgnoreReturn).FirstOrDefault(m => m.ReturnType == typeof(iTextSharp.text.pdf.intern.PdfVersionImp) && m.GetParameters().Length == 0).Invoke(writer, null) as iTextSharp.text.pdf.intern.PdfVersionImp;
         }
         private void MergeVerification(PdfStamper stamper)
         {
@@ -94,8 +93,7 @@ namespace iTextSharp.text.pdf
             }
             catch(TargetInvocationException e)
             {
-                // A failure inside MergeVerification is logged and signing carries on.
-                Console.WriteLine(e);
+                throw new Exception("Can't merge verification data", e.InnerException);
             }
         }
 

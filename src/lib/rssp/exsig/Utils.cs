@@ -87,7 +87,7 @@ namespace lib.rssp.exsig
 
         public static string TimeMilsToString(long timeMils)
         {
-            return new DateTime(timeMils).ToString("yyyy-MM-ddTHH:mm:sszzz");
+            return DateTimeOffset.FromUnixTimeMilliseconds(timeMils).ToString("yyyy-MM-ddTHH:mm:sszzz");
         }
 
         /// <summary>
@@ -515,8 +515,8 @@ namespace lib.rssp.exsig
         
         /// <summary>
         /// Scans the raw extension bytes instead of parsing ASN.1. Each URI GeneralName starts with
-        /// tag 0x86 and a one-byte length. A URL is taken from two bytes past one tag up to the
-        /// next tag or the end. Example: 86 1A 68 74… yields the text starting at 68.
+        /// tag 0x86 and a one-byte length. A URL is the length's count of bytes from two bytes
+        /// past its tag. Example: 86 1A 68 74… yields the 26 bytes of text starting at 68.
         /// </summary>
         private static List<string> GetCrlDistributionPoints(this X509Certificate2 certificate)
         {
@@ -541,14 +541,14 @@ namespace lib.rssp.exsig
                     if (index < 0)
                         break;
 
-                    var lenToParse = cdpExtension.RawData.Length - (index + 2);
+                    var lenToParse = cdpExtension.RawData[index + 1];
                     var url = Encoding.UTF8.GetString(cdpExtension.RawData, index + 2, lenToParse);
                     crlPoints.Add(url);
                     break;
                 }
                 if (index < 0 || nextIndex <= index) continue;
                 {
-                    var lenToParse = nextIndex - (index + 2);
+                    var lenToParse = cdpExtension.RawData[index + 1];
                     var url = Encoding.UTF8.GetString(cdpExtension.RawData, index + 2, lenToParse);
 
                     crlPoints.Add(url);

@@ -108,6 +108,31 @@ namespace iTextSharp.text.pdf
             return appearance;
         }
 
+        // A FieldMDP reference in the signature dictionary: the lock's Action and Fields are its
+        // transform parameters.
+        private void AddFieldMDP(PdfDictionary crypto, PdfDictionary fieldLock)
+        {
+            PdfDictionary param = new PdfDictionary();
+            foreach (KeyValuePair<PdfName, PdfObject> entry in fieldLock.hashMap)
+            {
+                param.Put(entry.Key, entry.Value);
+            }
+            param.Put(PdfName.TYPE, PdfName.TRANSFORMPARAMS);
+            param.Put(PdfName.V, new PdfName("1.2"));
+            PdfDictionary fieldmdp = new PdfDictionary();
+            fieldmdp.Put(PdfName.TRANSFORMMETHOD, new PdfName("FieldMDP"));
+            fieldmdp.Put(PdfName.TYPE, PdfName.SIGREF);
+            fieldmdp.Put(PdfName.TRANSFORMPARAMS, param);
+            fieldmdp.Put(PdfName.DATA, writer.reader.Trailer.Get(PdfName.ROOT));
+            PdfArray types = crypto.GetAsArray(PdfName.REFERENCE);
+            if (types == null)
+            {
+                types = new PdfArray();
+                crypto.Put(PdfName.REFERENCE, types);
+            }
+            types.Add(fieldmdp);
+        }
+
         public virtual void PreClose(Dictionary<PdfName, int> exclusionSizes)
         {
             throw new NotSupportedException("The stand-in prepares a signature only through PdfSignatureAppearanceEx");

@@ -29,7 +29,7 @@ namespace iTextSharp.text.pdf
 
     public class PdfStamperImp
     {
-        private PdfReader reader;
+        internal PdfReader reader;
         private readonly Stream os;
         private readonly List<PdfIndirectObject> body = new List<PdfIndirectObject>();
         private long nextNumber;

@@ -119,7 +119,9 @@ namespace lib.rssp.pdf.lib.rssp.exsig
                                             RevocationValues.GetInstance(attribute3.AttrValues[0]);
                                         if (revocationValues != null)
                                         {
-                                            if (revocationValues.GetCrlVals() != null)
+                                            // GetCrlVals throws when there are no CRL values, so the
+                                            // first element's tag tells whether they are there.
+                                            if (((Asn1TaggedObject)Asn1Sequence.GetInstance(revocationValues.ToAsn1Object())[0]).TagNo == 0)
                                             {
                                                 foreach (var certificateList in revocationValues.GetCrlVals())
                                                 {
@@ -141,7 +143,7 @@ namespace lib.rssp.pdf.lib.rssp.exsig
                                             if (ocspVals != null)
                                                 foreach (var basicOcspResponse in ocspVals)
                                                     if (new BasicOcspResp(basicOcspResponse).Responses[0]
-                                                        .GetCertStatus().Equals(CertificateStatus.Good))
+                                                        .GetCertStatus() == CertificateStatus.Good)
                                                     {
                                                         profile = "CAdES-LT";
                                                         throw new Exception("Complete");
@@ -161,15 +163,19 @@ namespace lib.rssp.pdf.lib.rssp.exsig
                         revocationIssued = true;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // "Complete" ends the checks once embedded revocation data is found; any other
+                // error leaves the signature not valid.
+                if (!e.Message.Equals("Complete"))
+                    revocationIssued = false;
             }
 
             x509Certificate = null;
             if (signerCertificate != null)
                 x509Certificate = new X509Certificate2(signerCertificate.GetEncoded());
             if (!signingTime2.Equals(new DateTime(0)))
-                signingTime = Utils.TimeMilsToString((long)signingTime2.Ticks);
+                signingTime = Utils.TimeMilsToString(new DateTimeOffset(signingTime2).ToUnixTimeMilliseconds());
             return new VerifyResult(serialNumber, profile, x509Certificate, digestAlgorithmOid, signingTime,
                 revocationIssued);
         }
