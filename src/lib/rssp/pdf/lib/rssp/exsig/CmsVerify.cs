@@ -26,12 +26,12 @@ namespace lib.rssp.pdf.lib.rssp.exsig
         public VerifyResult VerifySignature(byte[] originalData, byte[] signedData, bool revocationEnabled)
         {
             string signingTime = null;
-            string profile = null;
+            string signingForm = null;
             string serialNumber = null;
             string digestAlgorithmOid = null;
-            var signerCertificate = (X509Certificate) null;
-            bool revocationIssued = false;
-            DateTime signingTime2 = new DateTime(0);
+            X509Certificate signerCertificate = null;
+            bool signatureValid = false;
+            DateTime signingDate = new DateTime(0);
             X509Certificate2 x509Certificate;
             try
             {
@@ -39,18 +39,18 @@ namespace lib.rssp.pdf.lib.rssp.exsig
                 sp.GetSignedContent().Drain();
 
                 var certStore = sp.GetCertificates("Collection");
-                var signerInformationStore = sp.GetSignerInfos().GetSigners().GetEnumerator();
+                var signers = sp.GetSignerInfos().GetSigners().GetEnumerator();
                 
-                if (!signerInformationStore.MoveNext())
+                if (!signers.MoveNext())
                     throw new Exception("The message does not contain a signature");
                 var certChain = new List<X509Certificate>();
-                var signerInformation = (SignerInformation) signerInformationStore.Current;
-                if (signerInformationStore.MoveNext())
+                var signerInformation = (SignerInformation) signers.Current;
+                if (signers.MoveNext())
                     throw new Exception("The message does contain multiple signatures, which isn't supported");
-                if (certStore != null && certStore.GetMatches((IX509Selector)null).Count > 0)
+                if (certStore != null && certStore.GetMatches(null).Count > 0)
                 {
                     var certs = new List<byte[]>();
-                    var matches = certStore.GetMatches((IX509Selector) new AllSelector()).GetEnumerator();
+                    var matches = certStore.GetMatches(new AllSelector()).GetEnumerator();
                     while (matches.MoveNext())
                         certs.Add(((X509Certificate) matches.Current).GetEncoded());
                     var parser = new X509CertificateParser();
@@ -58,52 +58,51 @@ namespace lib.rssp.pdf.lib.rssp.exsig
                         certChain.Add(parser.ReadCertificate(cert));
                     signerCertificate = certChain[0];
                 }
-                var bytes = signerInformation.GetSignature();
                 if (!signerInformation.Verify(signerCertificate))
                 {
                     serialNumber = ((X509CertStoreSelector) signerInformation.SignerID).SerialNumber.ToString();
                     throw new Exception("Invalid sigature");
                 }
-                revocationIssued = true;
-                profile = "CMS";
+                signatureValid = true;
+                signingForm = "CMS";
                 digestAlgorithmOid = signerInformation.DigestAlgOid;
                 var signedAttributes = signerInformation.SignedAttributes;
                 serialNumber = ((X509CertStoreSelector) signerInformation.SignerID).SerialNumber.ToString();
                 if (signedAttributes != null)
                 {
-                    var attribute1 = signedAttributes.Get(CmsAttributes.SigningTime);
-                    if (attribute1 != null)
-                        signingTime2 = Time.GetInstance(attribute1.AttrValues[0].ToAsn1Object()).Date;
+                    var signingTimeAttribute = signedAttributes.Get(CmsAttributes.SigningTime);
+                    if (signingTimeAttribute != null)
+                        signingDate = Time.GetInstance(signingTimeAttribute.AttrValues[0].ToAsn1Object()).Date;
                     
 
                     var unsignedAttributes = signerInformation.UnsignedAttributes;
                     if (unsignedAttributes != null)
                     {
                         if (signedAttributes.Get(PkcsObjectIdentifiers.IdAASigningCertificate) != null)
-                            profile = "CAdES-B";
+                            signingForm = "CAdES-B";
                         if (signedAttributes.Get(PkcsObjectIdentifiers.IdAASigningCertificateV2) != null)
-                            profile = "CAdES-B";
-                        var attribute2 =
+                            signingForm = "CAdES-B";
+                        var timeStampAttribute =
                             unsignedAttributes.Get(PkcsObjectIdentifiers.IdAASignatureTimeStampToken);
-                        if (attribute1 != null && attribute2 != null && attribute2.AttrValues is DerSet)
+                        if (signingTimeAttribute != null && timeStampAttribute != null && timeStampAttribute.AttrValues is DerSet)
                         {
                             var token =
-                                new TimeStampToken(new CmsSignedData(((DerSequence) ((DerSet) attribute2.AttrValues)[0])
+                                new TimeStampToken(new CmsSignedData(((DerSequence) ((DerSet) timeStampAttribute.AttrValues)[0])
                                     .GetEncoded("DER")));
                             var certificates = token.GetCertificates("Collection");
-                            if (certificates != null && certificates.GetMatches((IX509Selector) null).Count > 0)
+                            if (certificates != null && certificates.GetMatches(null).Count > 0)
                             {
-                                var matches = certificates.GetMatches((IX509Selector) new AllSelector()).GetEnumerator();
+                                var matches = certificates.GetMatches(new AllSelector()).GetEnumerator();
                                 var tsCertificates = new List<X509Certificate>();
                                 while (matches.MoveNext())
                                     tsCertificates.Add((X509Certificate) matches.Current);
                                Utils.GetCrlFormCerts(tsCertificates);
                                 tsCertificates = Utils.GetCertChain(tsCertificates);
                                 token.Validate(tsCertificates[0]);
-                                profile = "CAdES-T";
-                                signingTime2 = token.TimeStampInfo.GenTime;
-                                var attribute3 = signedAttributes.Get(new DerObjectIdentifier("1.2.840.113583.1.1.8"));
-                                if (attribute3 != null)
+                                signingForm = "CAdES-T";
+                                signingDate = token.TimeStampInfo.GenTime;
+                                var revocationAttribute = signedAttributes.Get(new DerObjectIdentifier("1.2.840.113583.1.1.8"));
+                                if (revocationAttribute != null)
                                     try
                                     {
                                         if (certChain.Count == 1 &&
@@ -111,12 +110,12 @@ namespace lib.rssp.pdf.lib.rssp.exsig
                                                 .Equals(certChain[0].IssuerDN.ToString()) &&
                                             Utils.FindTrustStoreCert(certChain[0]))
                                         {
-                                            profile = "CAdES-LT";
+                                            signingForm = "CAdES-LT";
                                             throw new Exception("Complete");
                                         }
                                         var x509CrlList = new List<X509Crl>();
                                         var revocationValues =
-                                            RevocationValues.GetInstance(attribute3.AttrValues[0]);
+                                            RevocationValues.GetInstance(revocationAttribute.AttrValues[0]);
                                         if (revocationValues != null)
                                         {
                                             // GetCrlVals throws when there are no CRL values, so the
@@ -131,10 +130,10 @@ namespace lib.rssp.pdf.lib.rssp.exsig
                                                         x509CrlList.Add(x509Crl);
                                                 }
 
-                                                if (Utils.CheckCertificateRevocation(signerCertificate, signingTime2,
+                                                if (Utils.CheckCertificateRevocation(signerCertificate, signingDate,
                                                     certChain, x509CrlList).Count != 0)
                                                 {
-                                                    profile = "CAdES-LT";
+                                                    signingForm = "CAdES-LT";
                                                     throw new Exception("Complete");
                                                 }
                                             }
@@ -145,7 +144,7 @@ namespace lib.rssp.pdf.lib.rssp.exsig
                                                     if (new BasicOcspResp(basicOcspResponse).Responses[0]
                                                         .GetCertStatus() == CertificateStatus.Good)
                                                     {
-                                                        profile = "CAdES-LT";
+                                                        signingForm = "CAdES-LT";
                                                         throw new Exception("Complete");
                                                     }
                                         }
@@ -158,9 +157,9 @@ namespace lib.rssp.pdf.lib.rssp.exsig
                         }
                     }
 
-                    revocationIssued = false;
+                    signatureValid = false;
                     if (Utils.CheckCertificateRevocation(signerCertificate).Count != 0)
-                        revocationIssued = true;
+                        signatureValid = true;
                 }
             }
             catch (Exception e)
@@ -168,16 +167,16 @@ namespace lib.rssp.pdf.lib.rssp.exsig
                 // "Complete" ends the checks once embedded revocation data is found; any other
                 // error leaves the signature not valid.
                 if (!e.Message.Equals("Complete"))
-                    revocationIssued = false;
+                    signatureValid = false;
             }
 
             x509Certificate = null;
             if (signerCertificate != null)
                 x509Certificate = new X509Certificate2(signerCertificate.GetEncoded());
-            if (!signingTime2.Equals(new DateTime(0)))
-                signingTime = Utils.TimeMilsToString(new DateTimeOffset(signingTime2).ToUnixTimeMilliseconds());
-            return new VerifyResult(serialNumber, profile, x509Certificate, digestAlgorithmOid, signingTime,
-                revocationIssued);
+            if (!signingDate.Equals(new DateTime(0)))
+                signingTime = Utils.TimeMilsToString(new DateTimeOffset(signingDate).ToUnixTimeMilliseconds());
+            return new VerifyResult(serialNumber, signingForm, x509Certificate, digestAlgorithmOid, signingTime,
+                signatureValid);
         }
     }
 }
