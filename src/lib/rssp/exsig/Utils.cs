@@ -116,8 +116,7 @@ namespace lib.rssp.exsig
                 {
                     var x509 = new X509Certificate2(certificate);
                     if (x509.Issuer.Equals(x509.Subject)) continue;
-                    var flush = x509Chain.Build(x509);
-                    if (!flush) continue;
+                    if (!x509Chain.Build(x509)) continue;
                     if (x509Chain.ChainElements.Count <= number) continue;
                     result = x509Chain.ChainElements;
                 }
@@ -223,10 +222,10 @@ namespace lib.rssp.exsig
                     {
                         // The key only needs to be stable within the process, so the default
                         // encoding is sufficient here.
-                        var newCrl = Convert.ToBase64String(Encoding.Default.GetBytes(crl));
-                        if (crlMap.ContainsKey(newCrl))
+                        var crlKey = Convert.ToBase64String(Encoding.Default.GetBytes(crl));
+                        if (crlMap.ContainsKey(crlKey))
                         {
-                            foreach (var xcrl in crlMap[newCrl])
+                            foreach (var xcrl in crlMap[crlKey])
                             {
                                 var nextTime = xcrl.NextUpdate.Value.Ticks;
                                 var nowTime = DateTime.Now.Ticks;
@@ -234,17 +233,17 @@ namespace lib.rssp.exsig
                                 // leaves the loop over the old list straight away.
                                 if (nextTime < nowTime)
                                 {
-                                    var updateCrl = new X509CrlParser().ReadCrls(DownloadCrl(crl)).Cast<X509Crl>().ToList().ToList();
-                                    crlMap[newCrl] = updateCrl;
+                                    var updateCrl = new X509CrlParser().ReadCrls(DownloadCrl(crl)).Cast<X509Crl>().ToList();
+                                    crlMap[crlKey] = updateCrl;
                                     break;
                                 }
                             }
-                            x509Crls.AddRange(crlMap[newCrl]);
+                            x509Crls.AddRange(crlMap[crlKey]);
                         }
                         else
                         {
-                            var x509Crl = new X509CrlParser().ReadCrls(DownloadCrl(crl)).Cast<X509Crl>().ToList().ToList();
-                            crlMap.Add(newCrl, x509Crl);
+                            var x509Crl = new X509CrlParser().ReadCrls(DownloadCrl(crl)).Cast<X509Crl>().ToList();
+                            crlMap.Add(crlKey, x509Crl);
                             x509Crls.AddRange(x509Crl);
                         }
                     }
@@ -295,11 +294,11 @@ namespace lib.rssp.exsig
         {
             var cert = GetCertPath(primaryCert);
             var crls = GetCrlFormCerts(cert);
-            var p1 = new List<byte[]>();
-            var p2 = new List<byte[]>();
-            foreach (var x509Certificate in cert) p1.Add(x509Certificate.GetEncoded());
-            foreach (var crl in crls) p2.Add(crl.GetEncoded());
-            return GetCertPath(primaryCert, true, DateTime.Now, p1, p2);
+            var chainBytes = new List<byte[]>();
+            var crlBytes = new List<byte[]>();
+            foreach (var x509Certificate in cert) chainBytes.Add(x509Certificate.GetEncoded());
+            foreach (var crl in crls) crlBytes.Add(crl.GetEncoded());
+            return GetCertPath(primaryCert, true, DateTime.Now, chainBytes, crlBytes);
         }
         
         public static List<X509Certificate> CheckCertificateRevocation(X509Certificate primaryCert)
@@ -376,16 +375,16 @@ namespace lib.rssp.exsig
                     throw new Exception("Cert list can't be null");
                 }
 
-                var paramsNet =
+                var certStoreParams =
                     new X509CollectionStoreParameters(filterCertificates);
-                paramsPkix.AddStore(X509StoreFactory.Create("Certificate/Collection", paramsNet));
+                paramsPkix.AddStore(X509StoreFactory.Create("Certificate/Collection", certStoreParams));
 
 
                 if (isRevocationEnabled && crlList != null)
                 {
-                    var paramsNet2 =
+                    var crlStoreParams =
                         new X509CollectionStoreParameters(crlList);
-                    paramsPkix.AddStore(X509StoreFactory.Create("CRL/Collection", paramsNet2));
+                    paramsPkix.AddStore(X509StoreFactory.Create("CRL/Collection", crlStoreParams));
                 }
 
                 var result = builder.Build(paramsPkix);
@@ -555,7 +554,7 @@ namespace lib.rssp.exsig
                 }
             }
 
-            return crlPoints.ToArray().ToList();
+            return crlPoints;
         }
 
         /// <summary>
@@ -563,13 +562,11 @@ namespace lib.rssp.exsig
         /// </summary>
         private static int IndexOf(byte[] instance, byte item, int start)
         {
-            var i = 0;
             for (int j = start, len = instance.Length; j < len; ++j)
             {
-                if (instance[j] == (byte)item)
+                if (instance[j] == item)
                 {
-                    i = j;
-                    return i;
+                    return j;
                 }
             }
 
