@@ -172,29 +172,29 @@ namespace iTextSharp.text.pdf
                     foreach(SignaturePosition sigPos in this.sigPosList)
                     {
                         Rectangle pos = sigPos.rectangle;
-                        PdfFormField sigField1 = PdfFormField.CreateSignature(this.writer);
+                        PdfFormField positionField = PdfFormField.CreateSignature(this.writer);
                         // The page and coordinates are joined without separators. For example,
                         // "Sig" on page 1 at 100,200,300,400 becomes "Sig_1100200300400". Two
                         // positions with the same page and rectangle get the same name.
-                        sigField1.FieldName = name+"_"+sigPos.page+pos.Left+pos.Bottom+pos.Right+pos.Top;
-                        sigField1.Put(PdfName.V, refSig);
-                        sigField1.Flags = 132;
+                        positionField.FieldName = name+"_"+sigPos.page+pos.Left+pos.Bottom+pos.Right+pos.Top;
+                        positionField.Put(PdfName.V, refSig);
+                        positionField.Flags = 132;
                         if (this.FieldLockDict != null)
                         {
-                            sigField1.Put(PdfName.LOCK, this.writer.AddToBody(this.FieldLockDict).IndirectReference);
+                            positionField.Put(PdfName.LOCK, this.writer.AddToBody(this.FieldLockDict).IndirectReference);
                             fieldLock = this.FieldLockDict;
                         }
                         if (!this.IsInvisible())
                         {
-                            sigField1.SetWidget(sigPos.rectangle, null);
+                            positionField.SetWidget(sigPos.rectangle, null);
                         }
                         else
                         {
-                            sigField1.SetWidget(new Rectangle(0f, 0f), null);
+                            positionField.SetWidget(new Rectangle(0f, 0f), null);
                         }
-                        sigField1.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, this.GetAppearance());
-                        sigField1.Page = sigPos.page;
-                        this.AddAnnotation(this.writer, sigField1, sigPos.page);
+                        positionField.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, this.GetAppearance());
+                        positionField.Page = sigPos.page;
+                        this.AddAnnotation(this.writer, positionField, sigPos.page);
                     }
                     
                 }
@@ -264,12 +264,12 @@ namespace iTextSharp.text.pdf
             {
                 PdfDictionary docmdp = new PdfDictionary();
                 docmdp.Put(new PdfName("DocMDP"), refSig);
-                FieldInfo wriIn = typeof(PdfStamperImp).GetField("reader", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField);
-                PdfReader reader = (PdfReader)wriIn.GetValue(this.writer);
+                FieldInfo readerField = typeof(PdfStamperImp).GetField("reader", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField);
+                PdfReader reader = (PdfReader)readerField.GetValue(this.writer);
                 reader.Catalog.Put(new PdfName("Perms"), docmdp);
                 // Perms goes into the reader's catalog so that Close writes it out with the rest
                 // of the document.
-                wriIn.SetValue(this.writer, reader);
+                readerField.SetValue(this.writer, reader);
             }
             // Close writes the document, which fills in each literal's Position and PosLength used
             // below.
@@ -280,11 +280,11 @@ namespace iTextSharp.text.pdf
             long byteRangePosition = this.exclusionLocations[PdfName.BYTERANGE].Position;
             this.exclusionLocations.Remove(PdfName.BYTERANGE);
             int idx = 1;
-            foreach (PdfLiteral lit2 in this.exclusionLocations.Values)
+            foreach (PdfLiteral exclusion in this.exclusionLocations.Values)
             {
-                long n = lit2.Position;
+                long n = exclusion.Position;
                 this.range[idx++] = n;
-                this.range[idx++] = lit2.PosLength + n;
+                this.range[idx++] = exclusion.PosLength + n;
             }
             // Sorts only the inner offsets, so the gaps come out in file order whatever order the
             // dictionary returned them in.
@@ -301,7 +301,7 @@ namespace iTextSharp.text.pdf
             {
                 this.bout = this.sigout.Buffer;
                 this.boutLen = this.sigout.Size;
-                this.range[this.range.Length - 1] = (long)this.boutLen - this.range[this.range.Length - 2];
+                this.range[this.range.Length - 1] = this.boutLen - this.range[this.range.Length - 2];
                 ByteBuffer bf = new ByteBuffer();
                 bf.Append('[');
                 for (int k = 0; k < this.range.Length; k++)
@@ -310,7 +310,7 @@ namespace iTextSharp.text.pdf
                 }
                 bf.Append(']');
                 // The array text overwrites the start of the reserved ByteRange placeholder.
-                Array.Copy(bf.Buffer, 0L, this.bout, byteRangePosition, (long)bf.Size);
+                Array.Copy(bf.Buffer, 0L, this.bout, byteRangePosition, bf.Size);
                 return;
             }
             try
@@ -320,15 +320,15 @@ namespace iTextSharp.text.pdf
                 this.raf = new FileStream(tempFile, FileMode.Open, FileAccess.ReadWrite);
                 long filelength = this.raf.Length;
                 this.range[this.range.Length - 1] = filelength - this.range[this.range.Length - 2];
-                ByteBuffer bf2 = new ByteBuffer();
-                bf2.Append('[');
+                ByteBuffer bf = new ByteBuffer();
+                bf.Append('[');
                 for (int l = 0; l < this.range.Length; l++)
                 {
-                    bf2.Append(this.range[l]).Append(' ');
+                    bf.Append(this.range[l]).Append(' ');
                 }
-                bf2.Append(']');
+                bf.Append(']');
                 this.raf.Seek(byteRangePosition, SeekOrigin.Begin);
-                this.raf.Write(bf2.Buffer, 0, bf2.Size);
+                this.raf.Write(bf.Buffer, 0, bf.Size);
             }
             catch (IOException ioe)
             {
@@ -355,7 +355,7 @@ namespace iTextSharp.text.pdf
         /// A non-null array switches PreClose into initials mode; only used when the field does not
         /// already exist.
         /// </summary>
-        public void setPagesForInitials(int[] pages)
+        public void SetPagesForInitials(int[] pages)
         {
             this.pagesForInitials = pages;
         }
@@ -389,7 +389,7 @@ namespace iTextSharp.text.pdf
             }
             set
             {
-                typeof(int).GetField("writer", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField).SetValue(this, value);
+                typeof(PdfSignatureAppearance).GetField("writer", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField).SetValue(this, value);
             }
         }
         private PdfStamper stamper

@@ -89,7 +89,7 @@ namespace lib.rssp.exsig.pdf
                     {
                         appearance.SetSigPosList(sigPosList);
                     }
-                    appearance.setPagesForInitials(pagesForInitials);
+                    appearance.SetPagesForInitials(pagesForInitials);
 
                     PdfDictionary dic = new PdfDictionary();
                     dic.Put(PdfName.TYPE, PdfName.SIG);
