@@ -214,18 +214,18 @@ namespace lib.rssp.exsig
             List<byte[]> output;
             try
             {
-                List<String> base64Signarures = signingMethod.Pack();
-                if (base64Signarures == null)
+                List<String> base64Signatures = signingMethod.Pack();
+                if (base64Signatures == null)
                 {
                     throw new Exception("signatureBase64 is null");
                 }
 
-                if (base64Signarures.Count == 0)
+                if (base64Signatures.Count == 0)
                 {
                     throw new Exception("signatureBase64 is empty");
                 }
                 var profile = JsonConvert.DeserializeObject<T>(Utils.ByteArrayToString(temp), new JsonSerializerSettings());
-                output = profile.AppendSignautre(base64Signarures);
+                output = profile.AppendSignautre(base64Signatures);
             }
             catch (Exception e)
             {
@@ -278,17 +278,17 @@ namespace lib.rssp.exsig
                 throw new Exception("hashList is empty");
             }
 
-            List<String> base64Signarures = signingMethod.Sign(hashList);
-            if(base64Signarures == null)
+            List<String> base64Signatures = signingMethod.Sign(hashList);
+            if(base64Signatures == null)
             {
                 throw new Exception("signatureBase64 is null");
             }
 
-            if(base64Signarures.Count == 0)
+            if(base64Signatures.Count == 0)
             {
                 throw new Exception("signatureBase64 is empty");
             }
-            return AppendSignautre(base64Signarures);
+            return AppendSignautre(base64Signatures);
         }
 
        public abstract void GenerateHash(List<byte[]> dataToBeSign);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Exsig.lib.rssp.exsig
 {
-    #region Resoruce container
+    #region Resource container
     public partial class ResourceContainer 
     {
         // ===========================================================   

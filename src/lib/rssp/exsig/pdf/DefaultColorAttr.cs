@@ -16,16 +16,16 @@ namespace lib.rssp.exsig.pdf
             // A value with no named member throws here. A member without this attribute throws
             // once the null attribute is read.
             var memInfo = typeof(DefaultColor).GetField(Enum.GetName(typeof(DefaultColor), color));
-            var attributes = (DefaultColorAttr)memInfo.GetCustomAttribute(typeof(DefaultColorAttr));
-            return new BaseColor(attributes.r, attributes.g, attributes.b);
+            var attribute = (DefaultColorAttr)memInfo.GetCustomAttribute(typeof(DefaultColorAttr));
+            return new BaseColor(attribute.r, attribute.g, attribute.b);
         }
         
         public static System.Drawing.Color LoadDrawingColor(DefaultColor color)
         {
             var memInfo = typeof(DefaultColor).GetField(Enum.GetName(typeof(DefaultColor), color));
-            var attributes = (DefaultColorAttr)memInfo.GetCustomAttribute(typeof(DefaultColorAttr));
+            var attribute = (DefaultColorAttr)memInfo.GetCustomAttribute(typeof(DefaultColorAttr));
             // Alpha is fixed at 255, so colours are fully opaque. Components outside 0–255 throw.
-            return System.Drawing.Color.FromArgb(255, attributes.r, attributes.g, attributes.b);
+            return System.Drawing.Color.FromArgb(255, attribute.r, attribute.g, attribute.b);
         }
   
         public int r { get; set; }
