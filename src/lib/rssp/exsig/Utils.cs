@@ -519,7 +519,7 @@ namespace lib.rssp.exsig
         /// </summary>
         private static List<string> GetCrlDistributionPoints(this X509Certificate2 certificate)
         {
-            var cdpExtension = certificate.Extensions.Cast<X509Extension>().FirstOrDefault(e => e.Oid.Value == "2.5.29.31");
+            var cdpExtension = certificate.Extensions.Cast<X509Extension>().FirstOrDefault(e => e.Oid.Value == Org.BouncyCastle.Asn1.X509.X509Extensions.CrlDistributionPoints.Id);
             // Returns null, not an empty list, which GetCrlFormCerts skips.
             if (cdpExtension == null || cdpExtension.RawData == null || cdpExtension.RawData.Length < 11)
                 return null;

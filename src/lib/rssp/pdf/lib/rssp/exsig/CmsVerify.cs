@@ -88,7 +88,7 @@ namespace lib.rssp.pdf.lib.rssp.exsig
                         {
                             var token =
                                 new TimeStampToken(new CmsSignedData(((DerSequence) ((DerSet) timeStampAttribute.AttrValues)[0])
-                                    .GetEncoded("DER")));
+                                    .GetEncoded(Asn1Encodable.Der)));
                             var certificates = token.GetCertificates("Collection");
                             if (certificates != null && certificates.GetMatches(null).Count > 0)
                             {
